@@ -24,10 +24,12 @@ namespace OxmlGit
             Logger.Log("SaveVersion", "saved: " + comment + " (" + doc.Name + ")");
         }
 
-        private void WriteVersions(XElement versions)
+        private void WriteVersions(XElement versions) { WriteVersions(doc.CustomXMLParts, versions); }
+
+        public static void WriteVersions(CustomXMLParts parts, XElement versions)
         {
             var text = versions.ToString();
-            var part = FindVersionPart();
+            var part = FindVersionPart(parts);
             if (part != null)
             {
                 // The existing part is rewritten in place; if LoadXML rejects the text, the part
@@ -44,7 +46,7 @@ namespace OxmlGit
             // exception is rethrown.
             for (int i = 0; i < 3; i++)
             {
-                try { doc.CustomXMLParts.Add(text); return; }
+                try { parts.Add(text); return; }
                 catch (Exception ex)
                 {
                     last = ex;
@@ -55,9 +57,11 @@ namespace OxmlGit
             throw last ?? new Exception(Lang.T("err.writeFailed"));
         }
 
-        public XElement GetVersions()
+        public XElement GetVersions() { return GetVersions(doc?.CustomXMLParts); }
+
+        public static XElement GetVersions(CustomXMLParts parts)
         {
-            var part = FindVersionPart();
+            var part = FindVersionPart(parts);
             // A missing or unparsable part yields an empty list, so the next save starts a new
             // history instead of failing.
             if (part == null) return new XElement("versions");
@@ -65,10 +69,10 @@ namespace OxmlGit
             catch (Exception ex) { Logger.Log("GetVersions", ex.Message); return new XElement("versions"); }
         }
 
-        private CustomXMLPart FindVersionPart()
+        private static CustomXMLPart FindVersionPart(CustomXMLParts parts)
         {
-            if (doc == null) return null;
-            foreach (CustomXMLPart p in doc.CustomXMLParts)
+            if (parts == null) return null;
+            foreach (CustomXMLPart p in parts)
             {
                 try
                 {
@@ -145,7 +149,13 @@ namespace OxmlGit
 
         public void DeleteVersion(string versionTime)
         {
-            var versions = GetVersions();
+            DeleteVersion(doc.CustomXMLParts, versionTime);
+            Logger.Log("DeleteVersion", "deleted: " + versionTime + " (" + doc.Name + ")");
+        }
+
+        public static void DeleteVersion(CustomXMLParts parts, string versionTime)
+        {
+            var versions = GetVersions(parts);
             var keep = new XElement("versions");
             foreach (var v in versions.Elements("version"))
             {
@@ -154,8 +164,7 @@ namespace OxmlGit
                 // timestamp.
                 if (!string.Equals(t, versionTime, System.StringComparison.Ordinal)) keep.Add(v);
             }
-            WriteVersions(keep);
-            Logger.Log("DeleteVersion", "deleted: " + versionTime + " (" + doc.Name + ")");
+            WriteVersions(parts, keep);
         }
 
         public void ApplyRestore(XElement v, bool preserveHistory = true)
@@ -182,23 +191,11 @@ namespace OxmlGit
                     // discarded; callers should have saved a version first.
                     doc.Close(WdSaveOptions.wdDoNotSaveChanges);
                     restored.Activate();
-                    TrySaveAsWithCommitName(restored, currentFull, comment);
+                    TrySaveAsWithCommitName(t => restored.SaveAs2(t), currentFull, comment, ".docx");
                     // From here on every member works on the restored document, so the history
                     // write below lands in the new file.
                     doc = restored;
-                    if (preserveHistory && !string.IsNullOrEmpty(savedHistory))
-                    {
-                        // Only a non-empty captured history is written back; if the closed
-                        // document had no custom XML parts, the restored file keeps whatever
-                        // history it already holds.
-                        try { WriteVersions(XElement.Parse(savedHistory)); }
-                        catch (Exception hex) { Logger.Log("ApplyRestore", "history transplant failed: " + hex.Message); }
-                    }
-                    else if (!preserveHistory)
-                    {
-                        try { WriteVersions(new XElement("versions")); }
-                        catch (Exception cex) { Logger.Log("ApplyRestore", "history clear failed: " + cex.Message); }
-                    }
+                    CarryHistory(doc.CustomXMLParts, savedHistory, preserveHistory);
                     Logger.Log("ApplyRestore", "restored(binary): " + time);
                 }
                 finally
@@ -227,6 +224,27 @@ namespace OxmlGit
             throw new Exception(Lang.T("err.versionNoContent", new object[] { time }));
         }
 
+        /// <summary>
+        /// After a binary restore, writes the history captured from the closed document into the
+        /// restored one, or clears it for a checkout (preserveHistory false).
+        /// </summary>
+        public static void CarryHistory(CustomXMLParts parts, string savedHistory, bool preserveHistory)
+        {
+            if (preserveHistory && !string.IsNullOrEmpty(savedHistory))
+            {
+                // Only a non-empty captured history is written back; if the closed
+                // document had no custom XML parts, the restored file keeps whatever
+                // history it already holds.
+                try { WriteVersions(parts, XElement.Parse(savedHistory)); }
+                catch (Exception hex) { Logger.Log("ApplyRestore", "history transplant failed: " + hex.Message); }
+            }
+            else if (!preserveHistory)
+            {
+                try { WriteVersions(parts, new XElement("versions")); }
+                catch (Exception cex) { Logger.Log("ApplyRestore", "history clear failed: " + cex.Message); }
+            }
+        }
+
         private void TrimTrailingEmptyParagraphs(XElement v)
         {
             int target = 0;
@@ -247,7 +265,7 @@ namespace OxmlGit
 
         private Microsoft.Office.Interop.Word.Application wordApp() { return app; }
 
-        private void TrySaveAsWithCommitName(Document restored, string currentFull, string comment)
+        public static void TrySaveAsWithCommitName(Action<string> saveAs, string currentFull, string comment, string extension)
         {
             try
             {
@@ -260,12 +278,12 @@ namespace OxmlGit
                 // The comment becomes part of the file name after every invalid file name
                 // character is replaced with '_'; an empty comment keeps the original base name.
                 string fileTitle = string.IsNullOrEmpty(tag) ? baseName : Lang.T("file.name", new object[] { baseName, tag });
-                string target = Path.Combine(folder, fileTitle + ".docx");
+                string target = Path.Combine(folder, fileTitle + extension);
                 int n = 1;
                 // A numbered suffix is appended until the name is free, for example "name
                 // (1).docx" and then "name (2).docx", so no existing file is overwritten.
-                while (File.Exists(target)) { target = Path.Combine(folder, fileTitle + " (" + n + ").docx"); n++; }
-                restored.SaveAs2(target);
+                while (File.Exists(target)) { target = Path.Combine(folder, fileTitle + " (" + n + ")" + extension); n++; }
+                saveAs(target);
                 Logger.Log("TrySaveAsWithCommitName", "saved as: " + target);
             }
             catch (Exception ex) { Logger.Log("TrySaveAsWithCommitName", "SaveAs failed: " + ex.Message); }
@@ -314,9 +332,9 @@ namespace OxmlGit
             return null;
         }
 
-        private static string B64(string s) { return Convert.ToBase64String(Encoding.UTF8.GetBytes(s)); }
+        public static string B64(string s) { return Convert.ToBase64String(Encoding.UTF8.GetBytes(s)); }
         private static string Utf8(string b64) { return Encoding.UTF8.GetString(Convert.FromBase64String(b64)); }
-        private static string CompressB64(byte[] data)
+        public static string CompressB64(byte[] data)
         {
             using (var ms = new MemoryStream())
             {
@@ -328,7 +346,7 @@ namespace OxmlGit
                 return "Z1:" + Convert.ToBase64String(ms.ToArray());
             }
         }
-        private static byte[] DecompressB64(string b64)
+        public static byte[] DecompressB64(string b64)
         {
             // Payloads written by CompressB64 carry the "Z1:" prefix and are deflated; values
             // without it are read as plain base64, so older uncompressed entries still restore.
@@ -343,19 +361,25 @@ namespace OxmlGit
         private static string SaveDocxBytes(Document target)
         {
             string path = ""; try { path = target.FullName; } catch { }
+            return SaveDocxBytes(path, () => target.Saved, () => target.Save());
+        }
+
+        /// <summary>The bytes of the file at path, compressed, after save when saved reports pending edits.</summary>
+        public static string SaveDocxBytes(string path, Func<bool> saved, Action save)
+        {
             // Requires a file on disk; an unsaved new document has no existing path and is
             // rejected here.
             if (!File.Exists(path)) throw new FileNotFoundException(Lang.T("err.binNoSave", new object[] { path }));
             // Pending edits are saved first so the bytes read below match the current state; if
             // the save fails, the last saved file is read instead.
-            try { if (!target.Saved) target.Save(); } catch (Exception ex) { Logger.Log("SaveDocxBytes", "Save failed: " + ex.Message); }
+            try { if (!saved()) save(); } catch (Exception ex) { Logger.Log("SaveDocxBytes", "Save failed: " + ex.Message); }
             byte[] bytes;
             // FileShare.ReadWrite lets the file be read while Word still has it open.
             using (var fs = new FileStream(path, FileMode.Open, FileAccess.Read, FileShare.ReadWrite))
             using (var ms = new MemoryStream()) { fs.CopyTo(ms); bytes = ms.ToArray(); }
             return CompressB64(bytes);
         }
-        private static string Sha256(string b64)
+        public static string Sha256(string b64)
         {
             using (var sha = System.Security.Cryptography.SHA256.Create())
             { var h = sha.ComputeHash(Encoding.UTF8.GetBytes(b64)); return BitConverter.ToString(h).Replace("-", "").ToLowerInvariant(); }
