@@ -47,11 +47,11 @@ namespace Microsoft.Office.Core
         public CustomXMLNode DocumentElement { get; private set; }
         internal CustomXMLPart(CustomXMLParts owner) { this.owner = owner; }
 
-        /// <summary>Takes any well-formed XML; a DTD in it is kept but not read.</summary>
+        /// <summary>Takes any well-formed XML, however far its entities expand.</summary>
         public bool LoadXML(string XML)
         {
             var root = new CustomXMLNode();
-            using (var r = XmlReader.Create(new StringReader(XML), new XmlReaderSettings { DtdProcessing = DtdProcessing.Ignore }))
+            using (var r = XmlReader.Create(new StringReader(XML), new XmlReaderSettings { DtdProcessing = DtdProcessing.Parse, MaxCharactersFromEntities = 0 }))
             {
                 r.MoveToContent();
                 root.BaseName = r.LocalName;
