@@ -60,7 +60,7 @@ namespace OxmlGit
             "support.licenseState", "Licence state", "ライセンスの状態",
             "mailto.subject", "DocSnap enquiry", "DocSnap お問い合わせ",
             "license.valid", "Licence: valid", "ライセンス: 有効",
-            "license.invalid", "Licence: not valid (trial, 3 versions per document)", "ライセンス: 無効 (試用、文書ごとに 3 版まで)",
+            "license.invalid", "Licence: not valid (trial)", "ライセンス: 無効 (試用版)",
             "license.verifySuccess", "The licence key is valid. {0}", "ライセンスキーは有効です。{0}",
             "license.verifyFailed", "The licence key is not valid: {0}", "ライセンスキーが無効です: {0}",
             "license.verifyError", "The licence key could not be checked: {0}", "ライセンスキーを確認できませんでした: {0}",
