@@ -24,13 +24,7 @@ namespace OxmlGitExcel
         public void SaveVersion(string comment)
         {
             var cells = ReadCells();
-            var ver = new XElement("version",
-                new XAttribute("time", DateTime.Now.ToString("yyyy-MM-dd HH:mm:ss")),
-                new XAttribute("user", Environment.UserName),
-                new XElement("comment", comment ?? ""),
-                new XElement("docName", workbook.Name),
-                new XElement("hashText", OxmlGitCore.Sha256(OxmlGitCore.B64(CellsText(cells)))),
-                new XElement("contentXml", OxmlGitCore.CompressB64(Encoding.UTF8.GetBytes(cells.ToString()))));
+            var ver = OxmlGitCore.NewVersion(comment, workbook.Name, CellsText(cells), cells);
             // Only a workbook on disk gets the binary backup; a never-saved one keeps the cells.
             try { ver.Add(new XElement("docx", OxmlGitCore.SaveDocxBytes(workbook.FullName, () => ((Excel._Workbook)workbook).Saved, () => workbook.Save()))); }
             catch (Exception ex) { Logger.Log("SaveVersion", "binary backup skipped: " + ex.Message); }
@@ -91,12 +85,7 @@ namespace OxmlGitExcel
 
         public string VerifyRestore(XElement v)
         {
-            string stored = v.Element("hashText")?.Value ?? "";
-            string current = OxmlGitCore.Sha256(OxmlGitCore.B64(CellsText(ReadCells())));
-            if (current == stored) { Logger.Log("VerifyRestore", "ok: " + v.Attribute("time")?.Value); return null; }
-            string err = Lang.T("err.hashMismatch", new object[] { stored.Substring(0, 16), current.Substring(0, 16) });
-            Logger.Log("VerifyRestore", "FAILED: " + err);
-            return err;
+            return OxmlGitCore.VerifyText(v, CellsText(ReadCells()));
         }
 
         /// <summary>Every used cell that holds a value, with its sheet, row and column.</summary>

@@ -114,6 +114,32 @@ namespace OxmlGit
             catch (Exception ex) { Logger.Log("BuildVersionElement", "binary backup skipped: " + ex.Message); }
             return ver;
         }
+        /// <summary>
+        /// A version as the Excel and PowerPoint cores store it: the hash of the text, and the
+        /// content, compressed, for the text mode.
+        /// </summary>
+        public static XElement NewVersion(string comment, string docName, string text, XElement content)
+        {
+            return new XElement("version",
+                new XAttribute("time", System.DateTime.Now.ToString("yyyy-MM-dd HH:mm:ss")),
+                new XAttribute("user", System.Environment.UserName),
+                new XElement("comment", comment ?? ""),
+                new XElement("docName", docName),
+                new XElement("hashText", Sha256(B64(text))),
+                new XElement("contentXml", CompressB64(Encoding.UTF8.GetBytes(content.ToString()))));
+        }
+
+        /// <summary>The Excel and PowerPoint cores' check: null when the text hashes as stored, else the mismatch.</summary>
+        public static string VerifyText(XElement v, string text)
+        {
+            string stored = v.Element("hashText")?.Value ?? "";
+            string current = Sha256(B64(text));
+            if (current == stored) { Logger.Log("VerifyRestore", "ok: " + v.Attribute("time")?.Value); return null; }
+            string err = Lang.T("err.hashMismatch", new object[] { stored.Substring(0, 16), current.Substring(0, 16) });
+            Logger.Log("VerifyRestore", "FAILED: " + err);
+            return err;
+        }
+
         private int GetInlineShapeCount() { try { return doc.InlineShapes.Count; } catch { return 0; } }
         private int GetShapeCount() { try { return doc.Shapes.Count; } catch { return 0; } }
 
@@ -332,9 +358,9 @@ namespace OxmlGit
             return null;
         }
 
-        public static string B64(string s) { return Convert.ToBase64String(Encoding.UTF8.GetBytes(s)); }
+        private static string B64(string s) { return Convert.ToBase64String(Encoding.UTF8.GetBytes(s)); }
         private static string Utf8(string b64) { return Encoding.UTF8.GetString(Convert.FromBase64String(b64)); }
-        public static string CompressB64(byte[] data)
+        private static string CompressB64(byte[] data)
         {
             using (var ms = new MemoryStream())
             {
@@ -379,7 +405,7 @@ namespace OxmlGit
             using (var ms = new MemoryStream()) { fs.CopyTo(ms); bytes = ms.ToArray(); }
             return CompressB64(bytes);
         }
-        public static string Sha256(string b64)
+        private static string Sha256(string b64)
         {
             using (var sha = System.Security.Cryptography.SHA256.Create())
             { var h = sha.ComputeHash(Encoding.UTF8.GetBytes(b64)); return BitConverter.ToString(h).Replace("-", "").ToLowerInvariant(); }

@@ -25,13 +25,7 @@ namespace OxmlGitPowerPoint
         public void SaveVersion(string comment)
         {
             var texts = ReadTexts();
-            var ver = new XElement("version",
-                new XAttribute("time", DateTime.Now.ToString("yyyy-MM-dd HH:mm:ss")),
-                new XAttribute("user", Environment.UserName),
-                new XElement("comment", comment ?? ""),
-                new XElement("docName", presentation.Name),
-                new XElement("hashText", OxmlGitCore.Sha256(OxmlGitCore.B64(TextsText(texts)))),
-                new XElement("contentXml", OxmlGitCore.CompressB64(Encoding.UTF8.GetBytes(texts.ToString()))));
+            var ver = OxmlGitCore.NewVersion(comment, presentation.Name, TextsText(texts), texts);
             // Only a presentation on disk gets the binary backup; a never-saved one keeps the texts.
             try { ver.Add(new XElement("pptx", OxmlGitCore.SaveDocxBytes(presentation.FullName, () => presentation.Saved == Office.MsoTriState.msoTrue, () => presentation.Save()))); }
             catch (Exception ex) { Logger.Log("SaveVersion", "binary backup skipped: " + ex.Message); }
@@ -94,12 +88,7 @@ namespace OxmlGitPowerPoint
 
         public string VerifyRestore(XElement v)
         {
-            string stored = v.Element("hashText")?.Value ?? "";
-            string current = OxmlGitCore.Sha256(OxmlGitCore.B64(TextsText(ReadTexts())));
-            if (current == stored) { Logger.Log("VerifyRestore", "ok: " + v.Attribute("time")?.Value); return null; }
-            string err = Lang.T("err.hashMismatch", new object[] { stored.Substring(0, 16), current.Substring(0, 16) });
-            Logger.Log("VerifyRestore", "FAILED: " + err);
-            return err;
+            return OxmlGitCore.VerifyText(v, TextsText(ReadTexts()));
         }
 
         /// <summary>The text of every shape with a text frame, with its slide and shape position.</summary>
