@@ -4,7 +4,6 @@
 using System.Collections;
 using System.Collections.Generic;
 using System.Linq;
-using System.Runtime.InteropServices;
 using OfficeStubs;
 
 namespace Microsoft.Office.Interop.Excel
@@ -61,13 +60,6 @@ namespace Microsoft.Office.Interop.Excel
     {
         private readonly Workbook book;
         internal Sheets(Workbook book) { this.book = book; }
-        public int Count => book.Sheets.Count;
-
-        /// <summary>A sheet by its name or its 1-based position.</summary>
-        public Worksheet this[object Index] =>
-            (Index is int i ? book.Sheets.ElementAtOrDefault(i - 1) : book.Sheets.FirstOrDefault(s => s.Name == (string)Index))
-            ?? throw new COMException("No sheet " + Index);
-
         public IEnumerator GetEnumerator() => book.Sheets.ToList().GetEnumerator();
     }
 
