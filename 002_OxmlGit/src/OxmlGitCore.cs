@@ -283,8 +283,9 @@ namespace OxmlGit
                 string t = "";
                 try { t = p.Range.Text ?? ""; } catch { }
                 // Trimming stops at the first non-blank last paragraph, so real content is never
-                // removed even if the count is still above the target.
-                if (string.IsNullOrWhiteSpace(t.Trim())) p.Range.Delete();
+                // removed even if the count is still above the target. Word keeps the document's
+                // final paragraph mark, so a blank last paragraph goes with the mark before it.
+                if (string.IsNullOrWhiteSpace(t.Trim())) doc.Range(p.Range.Start - 1, p.Range.End - 1).Delete();
                 else break;
             }
         }

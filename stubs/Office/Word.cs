@@ -1,6 +1,7 @@
 // Stand-in for Word's interop types, not Word: only the members the add-in calls. A document is a
 // list of paragraphs that holds text only, with no shapes; Content.Text ends each paragraph with
 // "\r", and Content.WordOpenXML and Selection.InsertXML carry the paragraphs as w:p elements.
+using System;
 using System.Collections.Generic;
 using System.Linq;
 using System.Xml.Linq;
@@ -37,7 +38,8 @@ namespace Microsoft.Office.Interop.Word
             set { Paras.Clear(); Paras.AddRange(value.Replace("\r", "").Split('\n')); Dirty = true; }
         }
 
-        public Range Content => new Range(this, 0, Paras.Count);
+        public Range Content => new Range(this, 0, Paras.Sum(p => p.Length + 1));
+        public Range Range(object Start, object End) => new Range(this, (int)Start, (int)End);
         public Paragraphs Paragraphs => new Paragraphs(this);
         public Shapes InlineShapes => new Shapes();
         public Shapes Shapes => new Shapes();
@@ -46,25 +48,28 @@ namespace Microsoft.Office.Interop.Word
         public void Close(WdSaveOptions SaveChanges) => Remove();
     }
 
-    /// <summary>A run of whole paragraphs.</summary>
+    /// <summary>The characters from Start to End of the document's text, each paragraph ending in "\r".</summary>
     public class Range
     {
         internal static readonly XNamespace W = "http://schemas.openxmlformats.org/wordprocessingml/2006/main";
         private readonly Document doc;
-        private readonly int start, count;
-        internal Range(Document doc, int start, int count) { this.doc = doc; this.start = start; this.count = count; }
-        private IEnumerable<string> Paras => doc.Paras.Skip(start).Take(count);
+        public int Start { get; }
+        public int End { get; }
+        internal Range(Document doc, int start, int end) { this.doc = doc; Start = start; End = end; }
+        private static string All(Document doc) => string.Concat(doc.Paras.Select(p => p + "\r"));
 
-        public string Text => string.Concat(Paras.Select(p => p + "\r"));
+        public string Text => All(doc).Substring(Start, End - Start);
 
         public string WordOpenXML => new XElement(W + "document", new XElement(W + "body",
-            Paras.Select(p => new XElement(W + "p", new XElement(W + "r", new XElement(W + "t", p)))))).ToString();
+            Text.Remove(Text.Length - 1).Split('\r').Select(p => new XElement(W + "p", new XElement(W + "r", new XElement(W + "t", p)))))).ToString();
 
-        /// <summary>Removes the paragraphs; a document always keeps one, empty if need be.</summary>
+        /// <summary>Removes the characters, save the document's final paragraph mark, which Word keeps.</summary>
         public void Delete()
         {
-            doc.Paras.RemoveRange(start, count);
-            if (doc.Paras.Count == 0) doc.Paras.Add("");
+            string all = All(doc);
+            all = all.Remove(Start, Math.Max(0, Math.Min(End, all.Length - 1) - Start));
+            doc.Paras.Clear();
+            doc.Paras.AddRange(all.Substring(0, all.Length - 1).Split('\r'));
             doc.Dirty = true;
         }
     }
@@ -74,7 +79,14 @@ namespace Microsoft.Office.Interop.Word
         private readonly Document doc;
         internal Paragraphs(Document doc) { this.doc = doc; }
         public int Count => doc.Paras.Count;
-        public Paragraph this[int Index] => new Paragraph { Range = new Range(doc, Index - 1, 1) };
+        public Paragraph this[int Index]
+        {
+            get
+            {
+                int start = doc.Paras.Take(Index - 1).Sum(p => p.Length + 1);
+                return new Paragraph { Range = new Range(doc, start, start + doc.Paras[Index - 1].Length + 1) };
+            }
+        }
     }
 
     public class Paragraph
