@@ -313,7 +313,7 @@ namespace OxmlGit
                 saveAs(target);
                 Logger.Log("TrySaveAsWithCommitName", "saved as: " + target);
             }
-            catch (Exception ex) { Logger.Log("TrySaveAsWithCommitName", "SaveAs failed: " + ex.Message); }
+            catch (Exception ex) { Logger.Log("TrySaveAsWithCommitName", "SaveAs failed: " + ex.Message); throw; }
         }
 
         public string VerifyRestore(XElement v)
