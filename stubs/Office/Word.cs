@@ -56,9 +56,9 @@ namespace Microsoft.Office.Interop.Word
         public int Start { get; }
         public int End { get; }
         internal Range(Document doc, int start, int end) { this.doc = doc; Start = start; End = end; }
-        private static string All(Document doc) => string.Concat(doc.Paras.Select(p => p + "\r"));
+        private string All => string.Concat(doc.Paras.Select(p => p + "\r"));
 
-        public string Text => All(doc).Substring(Start, End - Start);
+        public string Text => All.Substring(Start, End - Start);
 
         public string WordOpenXML => new XElement(W + "document", new XElement(W + "body",
             Text.Remove(Text.Length - 1).Split('\r').Select(p => new XElement(W + "p", new XElement(W + "r", new XElement(W + "t", p)))))).ToString();
@@ -66,7 +66,7 @@ namespace Microsoft.Office.Interop.Word
         /// <summary>Removes the characters, save the document's final paragraph mark, which Word keeps.</summary>
         public void Delete()
         {
-            string all = All(doc);
+            string all = All;
             all = all.Remove(Start, Math.Max(0, Math.Min(End, all.Length - 1) - Start));
             doc.Paras.Clear();
             doc.Paras.AddRange(all.Substring(0, all.Length - 1).Split('\r'));
