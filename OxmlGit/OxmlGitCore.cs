@@ -92,17 +92,15 @@ namespace OxmlGit
             var xml = GetDocumentXml();
             var contentB64 = CompressB64(Encoding.UTF8.GetBytes(xml));
             int paraCount = GetParagraphCount();
-            var ver = new XElement("version", new object[]
-            {
-                new XAttribute("time", System.DateTime.Now.ToString("yyyy-MM-dd HH:mm:ss")),
-                new XAttribute("user", System.Environment.UserName),
+            var ver = new XElement("version",
+                new XAttribute("time", DateTime.Now.ToString("yyyy-MM-dd HH:mm:ss")),
+                new XAttribute("user", Environment.UserName),
                 new XElement("comment", comment ?? ""),
                 new XElement("docName", SafeDocName()),
                 new XElement("hashText", Sha256(textB64)),
                 new XElement("contentXml", contentB64),
                 new XElement("hashXml", Sha256(contentB64)),
-                new XElement("paraCount", paraCount.ToString())
-            });
+                new XElement("paraCount", paraCount.ToString()));
             // The binary backup is optional: if the document has never been saved to disk,
             // SaveDocxBytes throws and the version keeps only the text hash and the XML content.
             try
@@ -121,8 +119,8 @@ namespace OxmlGit
         public static XElement NewVersion(string comment, string docName, string text, XElement content)
         {
             return new XElement("version",
-                new XAttribute("time", System.DateTime.Now.ToString("yyyy-MM-dd HH:mm:ss")),
-                new XAttribute("user", System.Environment.UserName),
+                new XAttribute("time", DateTime.Now.ToString("yyyy-MM-dd HH:mm:ss")),
+                new XAttribute("user", Environment.UserName),
                 new XElement("comment", comment ?? ""),
                 new XElement("docName", docName),
                 new XElement("hashText", Sha256(B64(text))),
@@ -135,7 +133,7 @@ namespace OxmlGit
             string stored = v.Element("hashText")?.Value ?? "";
             string current = Sha256(B64(text));
             if (current == stored) { Logger.Log("VerifyRestore", "ok: " + v.Attribute("time")?.Value); return null; }
-            string err = Lang.T("err.hashMismatch", new object[] { stored.Substring(0, 16), current.Substring(0, 16) });
+            string err = Lang.T("err.hashMismatch", stored.Substring(0, 16), current.Substring(0, 16));
             Logger.Log("VerifyRestore", "FAILED: " + err);
             return err;
         }
@@ -169,7 +167,7 @@ namespace OxmlGit
             // The time string is the version key and has one-second resolution, so two saves in
             // the same second share a key and FindVersion returns the first.
             var version = versions.Elements("version").FirstOrDefault(x => x.Attribute("time")?.Value == versionTime);
-            if (version == null) { Logger.Log("FindVersion", "not found: " + versionTime); throw new Exception(Lang.T("err.versionNotFound", new object[] { versionTime })); }
+            if (version == null) { Logger.Log("FindVersion", "not found: " + versionTime); throw new Exception(Lang.T("err.versionNotFound", versionTime)); }
             return version;
         }
 
@@ -188,7 +186,7 @@ namespace OxmlGit
                 var t = v.Attribute("time")?.Value ?? "";
                 // Ordinal comparison on the time key removes every entry with that exact
                 // timestamp.
-                if (!string.Equals(t, versionTime, System.StringComparison.Ordinal)) keep.Add(v);
+                if (!string.Equals(t, versionTime, StringComparison.Ordinal)) keep.Add(v);
             }
             WriteVersions(parts, keep);
         }
@@ -206,7 +204,7 @@ namespace OxmlGit
                 try
                 {
                     File.WriteAllBytes(tmp, DecompressB64(docx));
-                    Document restored = wordApp().Documents.Open(tmp);
+                    Document restored = app.Documents.Open(tmp);
                     string currentFull = doc.FullName;
                     string comment = v.Element("comment")?.Value ?? "";
                     // The history is captured as text before doc is closed, because the restored
@@ -238,8 +236,8 @@ namespace OxmlGit
                 // The body is emptied and the selection collapsed to the start so InsertXML
                 // replaces the whole content rather than adding to it.
                 doc.Content.Delete();
-                wordApp().Selection.Collapse(WdCollapseDirection.wdCollapseStart);
-                wordApp().Selection.InsertXML(wordxml);
+                app.Selection.Collapse(WdCollapseDirection.wdCollapseStart);
+                app.Selection.InsertXML(wordxml);
                 // InsertXML can leave extra empty paragraphs at the end; trimming back to the
                 // stored count lets the paragraph check in VerifyRestore pass.
                 TrimTrailingEmptyParagraphs(v);
@@ -247,7 +245,7 @@ namespace OxmlGit
                 return;
             }
 
-            throw new Exception(Lang.T("err.versionNoContent", new object[] { time }));
+            throw new Exception(Lang.T("err.versionNoContent", time));
         }
 
         /// <summary>
@@ -290,8 +288,6 @@ namespace OxmlGit
             }
         }
 
-        private Microsoft.Office.Interop.Word.Application wordApp() { return app; }
-
         public static void TrySaveAsWithCommitName(Action<string> saveAs, string currentFull, string comment, string extension)
         {
             try
@@ -304,7 +300,7 @@ namespace OxmlGit
                 foreach (char c in Path.GetInvalidFileNameChars()) tag = tag.Replace(c, '_');
                 // The comment becomes part of the file name after every invalid file name
                 // character is replaced with '_'; an empty comment keeps the original base name.
-                string fileTitle = string.IsNullOrEmpty(tag) ? baseName : Lang.T("file.name", new object[] { baseName, tag });
+                string fileTitle = string.IsNullOrEmpty(tag) ? baseName : Lang.T("file.name", baseName, tag);
                 string target = Path.Combine(folder, fileTitle + extension);
                 int n = 1;
                 // A numbered suffix is appended until the name is free, for example "name
@@ -324,36 +320,35 @@ namespace OxmlGit
                 string stored = v.Element("hashText")?.Value ?? "";
                 if (stored.Length > 0)
                 {
-                    string cur = B64(GetDocumentText()); string curHash = Sha256(cur);
+                    string curHash = Sha256(B64(GetDocumentText()));
                     if (curHash != stored)
                     {
                         // The first 16 hex characters of each hash are shown; SHA-256 hex is 64
                         // characters long, so Substring cannot run out of range.
-                        string err = Lang.T("err.binHashMismatch", new object[] { stored.Substring(0, 16), curHash.Substring(0, 16) }); Logger.Log("VerifyRestore", "FAILED: " + err); return err;
+                        string err = Lang.T("err.binHashMismatch", stored.Substring(0, 16), curHash.Substring(0, 16)); Logger.Log("VerifyRestore", "FAILED: " + err); return err;
                     }
                 }
                 // Missing or unparsable shape counts read as 0, so an older binary version without
                 // them fails the check if the document contains any shapes.
-                int ics = 0, shs = 0; int.TryParse(v.Element("inlineShapeCount")?.Value ?? "", out ics); int.TryParse(v.Element("shapeCount")?.Value ?? "", out shs);
-                if (ics != GetInlineShapeCount() || shs != GetShapeCount())
+                int inlineShapeCount = 0, shapeCount = 0; int.TryParse(v.Element("inlineShapeCount")?.Value ?? "", out inlineShapeCount); int.TryParse(v.Element("shapeCount")?.Value ?? "", out shapeCount);
+                if (inlineShapeCount != GetInlineShapeCount() || shapeCount != GetShapeCount())
                 {
-                    string err = Lang.T("err.binImageMismatch", new object[] { ics, shs, GetInlineShapeCount(), GetShapeCount() }); Logger.Log("VerifyRestore", "FAILED: " + err); return err;
+                    string err = Lang.T("err.binImageMismatch", inlineShapeCount, shapeCount, GetInlineShapeCount(), GetShapeCount()); Logger.Log("VerifyRestore", "FAILED: " + err); return err;
                 }
                 Logger.Log("VerifyRestore", "ok(binary): " + v.Attribute("time")?.Value); return null;
             }
 
-            string text = v.Element("hashText")?.Value ?? "";
+            string storedHash = v.Element("hashText")?.Value ?? "";
             // Versions without a hash are treated as passing.
-            if (text.Length == 0) { Logger.Log("VerifyRestore", "legacy (no hash): " + v.Attribute("time")?.Value); return null; }
-            string cur2 = B64(GetDocumentText());
-            string curHash2 = Sha256(cur2);
-            if (curHash2 != text) { string err = Lang.T("err.hashMismatch", new object[] { text.Substring(0, 16), curHash2.Substring(0, 16) }); Logger.Log("VerifyRestore", "FAILED: " + err); return err; }
+            if (storedHash.Length == 0) { Logger.Log("VerifyRestore", "legacy (no hash): " + v.Attribute("time")?.Value); return null; }
+            string currentHash = Sha256(B64(GetDocumentText()));
+            if (currentHash != storedHash) { string err = Lang.T("err.hashMismatch", storedHash.Substring(0, 16), currentHash.Substring(0, 16)); Logger.Log("VerifyRestore", "FAILED: " + err); return err; }
             int target = 0;
             int.TryParse(v.Element("paraCount")?.Value ?? "", out target);
             if (target > 0)
             {
-                int cur3 = GetParagraphCount();
-                if (cur3 != target) { string err = Lang.T("err.paraMismatch", new object[] { target, cur3 }); Logger.Log("VerifyRestore", "FAILED: " + err); return err; }
+                int paraCount = GetParagraphCount();
+                if (paraCount != target) { string err = Lang.T("err.paraMismatch", target, paraCount); Logger.Log("VerifyRestore", "FAILED: " + err); return err; }
             }
             Logger.Log("VerifyRestore", "ok: " + v.Attribute("time")?.Value);
             return null;
@@ -396,7 +391,7 @@ namespace OxmlGit
         {
             // Requires a file on disk; an unsaved new document has no existing path and is
             // rejected here.
-            if (!File.Exists(path)) throw new FileNotFoundException(Lang.T("err.binNoSave", new object[] { path }));
+            if (!File.Exists(path)) throw new FileNotFoundException(Lang.T("err.binNoSave", path));
             // Pending edits are saved first so the bytes read below match the current state; if
             // the save fails, the last saved file is read instead.
             try { if (!saved()) save(); } catch (Exception ex) { Logger.Log("SaveDocxBytes", "Save failed: " + ex.Message); }

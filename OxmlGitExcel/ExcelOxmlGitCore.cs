@@ -80,7 +80,7 @@ namespace OxmlGitExcel
                 return;
             }
 
-            throw new Exception(Lang.T("err.versionNoContent", new object[] { time }));
+            throw new Exception(Lang.T("err.versionNoContent", time));
         }
 
         public string VerifyRestore(XElement v)

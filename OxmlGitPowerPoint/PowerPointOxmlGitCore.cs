@@ -83,7 +83,7 @@ namespace OxmlGitPowerPoint
                 return;
             }
 
-            throw new Exception(Lang.T("err.versionNoContent", new object[] { time }));
+            throw new Exception(Lang.T("err.versionNoContent", time));
         }
 
         public string VerifyRestore(XElement v)
