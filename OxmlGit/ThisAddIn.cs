@@ -64,12 +64,11 @@ namespace OxmlGit
                 WriteLog("=== DocSnap AddIn Startup ===");
                 WriteLog("CLR: " + Environment.Version);
                 WriteLog("OS: " + Environment.OSVersion);
-                WriteLog("Framework: " + System.Runtime.InteropServices.RuntimeEnvironment.GetRuntimeDirectory());
+                WriteLog("Framework: " + RuntimeEnvironment.GetRuntimeDirectory());
                 try
                 {
                     var asm = System.Reflection.Assembly.GetExecutingAssembly();
-                    var loc = asm.Location;
-                    WriteLog("DLL: " + loc);
+                    WriteLog("DLL: " + asm.Location);
                     WriteLog("FullName: " + asm.FullName);
                     WriteLog("CodeBase: " + asm.CodeBase);
                 }

@@ -49,12 +49,12 @@ namespace OxmlGitExcel
                 Lang.T("tab.docsnap"));
         }
 
-        public void OnConnection(object application, Extensibility.ext_ConnectMode connectMode, object addInInst, ref Array custom)
+        public void OnConnection(object application, ext_ConnectMode connectMode, object addInInst, ref Array custom)
         {
             excelApp = (Excel.Application)application;
         }
 
-        public void OnDisconnection(Extensibility.ext_DisconnectMode removeMode, ref Array custom)
+        public void OnDisconnection(ext_DisconnectMode removeMode, ref Array custom)
         {
             excelApp = null;
         }
@@ -144,10 +144,10 @@ namespace OxmlGitExcel
 
                 string time = selected.Attribute("time")?.Value ?? "";
                 string comment = selected.Element("comment")?.Value ?? "";
-                string hasDocx = selected.Element("docx")?.Value ?? "";
+                string docx = selected.Element("docx")?.Value ?? "";
                 // A version with a non-empty docx element is labelled as binary; otherwise it is
                 // labelled as text.
-                string modeLabel = !string.IsNullOrEmpty(hasDocx) ? Lang.T("mode.binary") : Lang.T("mode.text");
+                string modeLabel = !string.IsNullOrEmpty(docx) ? Lang.T("mode.binary") : Lang.T("mode.text");
 
                 // With no checkout the prefix argument is an empty string, so the message still
                 // receives five arguments in the same order.
@@ -323,7 +323,7 @@ namespace OxmlGitExcel
                         }
                         catch (Exception ex)
                         {
-                            OxmlGit.Logger.Log("OnContact.License", ex.ToString());
+                            Logger.Log("OnContact.License", ex.ToString());
                             OxmlGitDialogs.ShowError(Lang.T("license.verifyError", ex.Message));
                         }
                     };
@@ -343,7 +343,7 @@ namespace OxmlGitExcel
             }
             catch (Exception ex)
             {
-                OxmlGit.Logger.Log("OnContact", ex.ToString());
+                Logger.Log("OnContact", ex.ToString());
             }
         }
 
