@@ -26,7 +26,7 @@ namespace OxmlGit.Tests
                 times.Select(t => new XElement("version", new XAttribute("time", t), new XElement("comment", "at " + t)))));
         }
 
-        // ---- one test a job ----
+        // ---- each ribbon button, in each host ----
 
         [Theory, MemberData(nameof(Hosts))]
         public void Ribbon_names_the_four_callbacks_with_labels_in_both_languages(string host)
@@ -92,7 +92,7 @@ namespace OxmlGit.Tests
             Assert.False(File.Exists(Session.KeyFile));
         }
 
-        // ---- the rules the jobs rest on ----
+        // ---- the trial, restore, history and key rules ----
 
         [Theory, MemberData(nameof(Hosts))]
         public void Trial_refuses_a_fourth_version_until_one_is_deleted(string host)
